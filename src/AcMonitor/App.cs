@@ -549,7 +549,7 @@ public partial class App : System.Windows.Application
             1, L.T("Попробовать Pro"), async () =>
         {
             var r = await Trial.StartAsync();
-            if (r == Trial.StartResult.Started)
+            if (r == Trial.StartResult.Ok)
             {
                 OnEditionChanged();       // применяем сразу, не ждём минуту
                 Toast.Show(L.T("Пробный Pro включён"), L.T("Все функции Pro открыты до ") + Trial.EndsUtc!.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm") + ".", 2,

@@ -1,4 +1,3 @@
-using AcMonitor.Drawing;
 using AcMonitor.Overlay;
 using AcMonitor.Settings;
 using Microsoft.Win32;

@@ -189,7 +189,7 @@ public sealed partial class SettingsWindow : CWindow
 			var buttons = new WrapPanel();
 			buttons.Children.Add(AboutButton(L.T("Войти через браузер"), true, () =>
 			{
-				BusyStart(L.T("Вход в ") + Brand.Name + "…");
+				BusyStart(L.T("Вход в ") + Edition.AppName + "…");
 				Async.Run(async () =>
 				{
 					string error;

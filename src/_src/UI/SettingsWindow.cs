@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using AcMonitor.License;
 using AcMonitor.Monitoring;
 using AcMonitor.Settings;
 
