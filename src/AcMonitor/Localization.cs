@@ -438,6 +438,7 @@ public static class L
         ["Назад"] = "Back",
         ["Введите корректный адрес почты."] = "Enter a valid email address.",
         ["Введите правильный код из 8 цифр."] = "Enter the correct eight-digit code.",
+        ["Введите правильный код из 6 цифр."] = "Enter the correct six-digit code.",
         ["Код истёк. Запросите новый."] = "The code has expired. Request a new one.",
         ["Не удалось отправить письмо. Попробуйте позже."] = "Could not send the email. Try again later.",
         ["Регистрация в приложении пока недоступна. Зарегистрируйтесь через браузер."] =

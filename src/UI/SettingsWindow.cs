@@ -152,7 +152,7 @@ public sealed partial class SettingsWindow : Window
         _preview.Refresh(true);
 
         // Keep the Controls-page "is Tab free?" line honest while the window stays open. Every eighth frame is plenty.
-        if (_hkHint != null && (_tickHint++ % 8 == 0)) RefreshHotkeyInfo();
+        if (_hkErrors != null && (_tickHint++ % 8 == 0)) RefreshHotkeyInfo();
 
         // Keep the live chip and status line current.
         if (_liveChip != null && _liveChipText != null) _liveChip.Text = _liveChipText();

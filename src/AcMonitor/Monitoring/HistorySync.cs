@@ -3,7 +3,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using AcMonitor.Settings;
+using AcMonitor.Updates;
 
 namespace AcMonitor.Monitoring;
 
@@ -300,6 +302,60 @@ internal static class HistorySync
         finally
         {
             _running = false;
+        }
+    }
+
+    // Заметка сохраняется в файле записи, а в профиль уходит той же выгрузкой, что и записи:
+    // запись заново встаёт в очередь, уже с полем note (null — заметка удалена).
+    internal static async Task<HistorySyncResult> ApplyNotesAsync(HistoryNoteChange change, string owner)
+    {
+        bool local = true;
+        foreach (var record in change.Records)
+            local &= SessionHistory.SaveBenchmarkNote(record, change.Note ?? "");
+        if (!local || owner == "")
+            return new HistorySyncResult(local, "");
+        if (owner != CaptureOwner())
+            return new HistorySyncResult(true, Status());
+        var queued = change.Records.Where(r => QueueNote(r, owner)).ToArray();
+        if (queued.Length < change.Records.Length)
+            return new HistorySyncResult(true, L.T("Не все сессии удалось синхронизировать."));
+        await RunAsync();
+        bool sent = queued.All(r => !File.Exists(Path.Combine(Folder(owner), RecordId(r.FilePath) + ".json"))
+            && File.Exists(Path.Combine(Folder(owner), RecordId(r.FilePath) + ".sent")));
+        return new HistorySyncResult(true, sent ? "" : Status());
+    }
+
+    // Документ собирает Queue в черновой папке; поле note дописывается до того,
+    // как файл атомарно встанет в очередь, — выгрузка не увидит запись без заметки.
+    private static bool QueueNote(SessionRecord record, string owner)
+    {
+        string draft = Path.Combine(Folder(owner + "|note"), RecordId(record.FilePath) + ".json");
+        string pending = Path.Combine(Folder(owner), Path.GetFileName(draft));
+        try
+        {
+            File.Delete(draft);
+            if (!Queue(record, record.FilePath, owner + "|note"))
+                return false;
+            var document = JsonNode.Parse(File.ReadAllText(draft))!;
+            document["note"] = record.BenchmarkNote;
+            File.WriteAllText(draft, document.ToJsonString());
+            lock (QueueGate)
+            {
+                if (File.Exists(Path.ChangeExtension(pending, ".delete")))
+                    return false;
+                Directory.CreateDirectory(Folder(owner));
+                File.Delete(Path.ChangeExtension(pending, ".sent"));
+                File.Delete(Path.ChangeExtension(pending, ".rejected"));
+                File.Move(draft, pending, true);
+            }
+            _owner = owner;
+            _state = "queued";
+            return true;
+        }
+        catch (Exception ex)
+        {
+            App.Log(ex);
+            return false;
         }
     }
 }

@@ -33,7 +33,7 @@ public sealed partial class SettingsWindow : Window
             BorderThickness = new Thickness(1), Margin = new Thickness(0, 0, 10, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        icon.Child = NavIcons.Create(key, keyColor)
+        icon.Child = NavIcons.Create(key, keyColor, 15)
                      ?? new TextBlock
                      {
                          Text = glyph, FontFamily = IconFont, FontSize = 13,

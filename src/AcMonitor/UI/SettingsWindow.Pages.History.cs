@@ -173,15 +173,15 @@ public sealed partial class SettingsWindow : Window
             card2.Children.Add(ChartTitle(L.T("FPS  ·  ● эта запись  ● сравнение"), "#FF8A2A", "#4EA3FF"));
             // Обе записи на общей шкале времени — графики совпадают по оси X.
             card2.Children.Add(new LineChart(MergePoints(r.Points, _histCmp.Points), new[] { 1, 2 },
-                new[] { "#FF8A2A", "#4EA3FF" }, "", fpsGuide: false, session: r) { Height = 150, Margin = new Thickness(0, 0, 0, 10) });
+                new[] { "#FF8A2A", "#4EA3FF" }, "", false, r) { Height = 150, Margin = new Thickness(0, 0, 0, 10) });
         }
         else if (r.Points.Count >= 2)
         {
             card2.Children.Add(ChartTitle("FPS"));
-            card2.Children.Add(new LineChart(r.Points, new[] { 1 }, new[] { "#FF8A2A" }, "", fpsGuide: true, session: r)
+            card2.Children.Add(new LineChart(r.Points, new[] { 1 }, new[] { "#FF8A2A" }, "", true, r)
             { Height = 140, Margin = new Thickness(0, 0, 0, 10) });
             card2.Children.Add(ChartTitle(L.T("Температуры, °C  ·  ● ГП  ● ЦП"), "#3DDC84", "#4EA3FF"));
-            card2.Children.Add(new LineChart(r.Points, new[] { 2, 3 }, new[] { "#3DDC84", "#4EA3FF" }, "°")
+            card2.Children.Add(new LineChart(r.Points, new[] { 2, 3 }, new[] { "#3DDC84", "#4EA3FF" }, "°", false)
             { Height = 120, Margin = new Thickness(0, 0, 0, 10) });
         }
         else if (!bench)

@@ -95,7 +95,7 @@ public sealed partial class SettingsWindow
             var tg = new WrapPanel { Margin = new Thickness(0, 2, 0, 2) };
             if (!forever && !Account.Forever)
                 tg.Children.Add(AboutButton(L.T("Купить ключ на сайте"), !Account.SignedIn,
-                                            () => Account.OpenSite("#pricing"), key: "key"));
+                                            () => Account.OpenSite("#pricing"), icon: "key"));
             if (tg.Children.Count > 0) l.Children.Add(tg);
             // Оплата по карте/СБП через Telegram недоступна: покупка и продление — только на сайте.
             if (!forever && !Account.Forever)

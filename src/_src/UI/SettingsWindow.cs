@@ -124,7 +124,7 @@ public sealed partial class SettingsWindow : System.Windows.Window
         return body;
     }
 
-    private System.Windows.Controls.Grid Row(string label, System.Windows.UIElement control, string tip)
+    private System.Windows.Controls.Grid Row(string label, System.Windows.UIElement control, string tip = null)
     {
         var grid = new System.Windows.Controls.Grid { MinHeight = 42 };
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
