@@ -13,9 +13,10 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Home);
+        // GetFolderPath gives "" for a folder that does not exist yet: create them.
         Environment.SetEnvironmentVariable("HOME", Home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
+        foreach (var (name, sub) in new[] { ("XDG_DATA_HOME", "data"), ("XDG_CONFIG_HOME", "config") })
+            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Home, sub)).FullName);
     }
 }
