@@ -182,7 +182,7 @@ public static class Trial
         return tag;
     }
 
-    private static string MachineId()
+    internal static string MachineId()
     {
         try
         {

@@ -192,7 +192,7 @@ internal sealed class UpdateWindow : Window
         base.OnClosed(e);
     }
 
-    private static Button MakeButton(string text, bool primary)
+    internal static Button MakeButton(string text, bool primary)
     {
         var b = new Button
         {
