@@ -21,7 +21,7 @@ namespace AcMonitor.Stubs;
 
 public sealed class AccountServer : IDisposable
 {
-    public const int MaxDevices = 3;
+    const int MaxDevices = 3;
     static readonly TimeSpan CodeLife = TimeSpan.FromMinutes(10);
 
     sealed record Session(string Owner, string Email, string Machine);
@@ -40,10 +40,9 @@ public sealed class AccountServer : IDisposable
     readonly List<Dictionary<string, string>> _pings = new();
     readonly Dictionary<string, string> _promos = new();                  // owner → saved promo code
 
-    public AccountServer(int port) => Port = port;
+    public AccountServer(int port) => Url = "http://127.0.0.1:" + port;
 
-    public int Port { get; }
-    public string Url => "http://127.0.0.1:" + Port;
+    public string Url { get; }
 
     public AccountServer Start()
     {
@@ -53,8 +52,7 @@ public sealed class AccountServer : IDisposable
         return this;
     }
 
-    public void Stop() { if (_http.IsListening) _http.Stop(); _http.Close(); }
-    public void Dispose() => Stop();
+    public void Dispose() { if (_http.IsListening) _http.Stop(); _http.Close(); }
 
     // ---------------------------------------------------------------- read access for tests
 

@@ -333,6 +333,7 @@ internal static class HistorySync
         string pending = Path.Combine(Folder(owner), Path.GetFileName(draft));
         try
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(draft)!);
             File.Delete(draft);
             if (!Queue(record, record.FilePath, owner + "|note"))
                 return false;

@@ -20,6 +20,9 @@ public sealed partial class SettingsWindow
     private void BuildAboutBody()
     {
         if (_current != About) return;
+        // Вход не состоялся: на странице те же кнопки входа, а сообщение об ошибке под ними должно остаться.
+        // (Аватар с именем «Профиль на сайте» есть на странице только у вошедшего.)
+        if (!Account.SignedIn && FindLogical<Button>(_page, b => AutomationProperties.GetName(b) == L.T("Профиль на сайте")) == null) return;
         var keep = _scroll.VerticalOffset;
         ShowPage(About);
         _scroll.ScrollToVerticalOffset(keep);

@@ -193,7 +193,7 @@ public sealed partial class SettingsWindow : CWindow
 				Async.Run(async () =>
 				{
 					string error;
-					try { error = await Account.StartAsync(); }
+					try { error = await Account.StartAsync((_login = new()).Token); }
 					finally { BusySet(false); }
 					if (error.Length == 0) return;
 					Dispatcher.Invoke(() =>
