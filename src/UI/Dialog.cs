@@ -52,10 +52,17 @@ public static class Dialog
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
             Margin = new Thickness(0, 18, 0, 0)
         };
-        var yesBg = destructive ? Theme.B("#E5484D") : Theme.Accent;
-        buttons.Children.Add(DialogButton(yes, yesBg, destructive ? Brushes.White : Theme.Bg, null, () => win.DialogResult = true));
+        var ok = UpdateWindow.MakeButton(yes, primary: true);
+        if (destructive) { ok.Background = Theme.B("#E5484D"); ok.Foreground = Brushes.White; }
+        ok.Click += (_, _) => win.DialogResult = true;
+        buttons.Children.Add(ok);
         if (no is not null)
-            buttons.Children.Add(DialogButton(no, Theme.FieldOn, Theme.Text, Theme.Line, () => win.DialogResult = false));
+        {
+            var cancel = UpdateWindow.MakeButton(no, primary: false);
+            cancel.Click += (_, _) => win.DialogResult = false;
+            buttons.Children.Add(cancel);
+        }
+        foreach (var b in buttons.Children.OfType<Button>()) { b.MinWidth = 96; b.Margin = new Thickness(8, 0, 0, 0); }
         panel.Children.Add(buttons);
 
         var card = new Border
@@ -76,26 +83,5 @@ public static class Dialog
         };
 
         return win.ShowDialog() == true;
-    }
-
-    private static Border DialogButton(string text, Brush back, Brush fore, Brush? border, Action click)
-    {
-        var b = new Border
-        {
-            MinWidth = 96, Height = 34, Padding = new Thickness(16, 0, 16, 0), Margin = new Thickness(8, 0, 0, 0),
-            CornerRadius = new CornerRadius(8), Background = back,
-            BorderBrush = border, BorderThickness = new Thickness(border is null ? 0 : 1),
-            Cursor = Cursors.Hand,
-            Child = new TextBlock
-            {
-                Text = text, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = fore,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
-            }
-        };
-        b.MouseEnter += (_, _) => b.Opacity = 0.88;
-        b.MouseLeave += (_, _) => b.Opacity = 1.0;
-        b.MouseLeftButtonDown += (_, e) => e.Handled = true;
-        b.MouseLeftButtonUp += (_, e) => { e.Handled = true; click(); };
-        return b;
     }
 }

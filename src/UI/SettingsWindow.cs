@@ -108,7 +108,7 @@ public sealed partial class SettingsWindow : Window
     {
         var dlg = new Microsoft.Win32.OpenFileDialog { Filter = L.T("Настройки AcMonitor (*.json)|*.json") };
         if (dlg.ShowDialog(this) != true) return;
-        try { _app.Store.Import(dlg.FileName); ShowPage(_current); }
+        try { _app.Store.Import(dlg.FileName); _app.SetAutostart(S.General.Autostart); ShowPage(_current); }
         catch (Exception ex) { Dialog.Info(this, L.T("Не удалось загрузить: ") + ex.Message); }
     }
 

@@ -45,7 +45,7 @@ public static class TrayMenu
     public static Forms.ToolStripMenuItem Item(string text, string shortcut, EventHandler onClick, bool danger, string glyph)
     {
         var color = danger ? Danger : Fore;
-        var item = new Forms.ToolStripMenuItem(text, string.IsNullOrEmpty(glyph) ? null : Glyph(glyph, color), onClick)
+        var item = new Forms.ToolStripMenuItem(text, Glyph(glyph, color), onClick)
         {
             ForeColor = color,
             ShortcutKeyDisplayString = shortcut,

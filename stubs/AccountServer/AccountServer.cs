@@ -4,7 +4,7 @@
 //
 // It answers exactly the requests that Account, KeyServer, Trial, HistorySync and UsageStats send, with
 // no canned records: it keeps what it is sent (sign-ins, registrations, history records, deletions,
-// usage pings, saved promo codes) in memory and answers from that.
+// usage pings) in memory and answers from that.
 // It is a licence server without a signing key: keys are always refused ("invalid"), trials get a state
 // Trial does not accept ("unavailable"), and it never sends a pass, so Pro never switches on through it.
 // Sign-in and registration work (a session token is not a licence):
@@ -26,7 +26,7 @@ public sealed class AccountServer : IDisposable
 
     sealed record Session(string Owner, string Email, string Machine);
     sealed class Login { public string Code = "", Machine = "", Email = ""; public DateTime Created = DateTime.UtcNow; }
-    sealed class Registration { public string Email = "", Code = ""; public int Wrong; public DateTime Created = DateTime.UtcNow; }
+    sealed class Registration { public string Email = "", Code = ""; public DateTime Created = DateTime.UtcNow; }
 
     readonly HttpListener _http = new();
     readonly object _gate = new();
@@ -38,7 +38,6 @@ public sealed class AccountServer : IDisposable
     readonly Dictionary<string, Dictionary<string, JsonElement>> _history = new();   // owner → id → record
     readonly List<string> _deleted = new();
     readonly List<Dictionary<string, string>> _pings = new();
-    readonly Dictionary<string, string> _promos = new();                  // owner → saved promo code
 
     public AccountServer(int port) => Url = "http://127.0.0.1:" + port;
 
@@ -199,12 +198,7 @@ public sealed class AccountServer : IDisposable
                     _registrations.Remove(challenge);
                     return new { state = "expired" };
                 }
-                if (S(b, "code") != reg.Code)
-                {
-                    if (++reg.Wrong < 5) return new { state = "wrong" };
-                    _registrations.Remove(challenge);
-                    return new { state = "rate" };
-                }
+                if (S(b, "code") != reg.Code) return new { state = "wrong" };
                 _registrations.Remove(challenge);
                 _codes.Remove(reg.Email);
                 return SignIn(reg.Email, S(b, "machine"));
@@ -224,17 +218,7 @@ public sealed class AccountServer : IDisposable
                 return new { state = "ok" };
             case "/api/profile":
                 if (session == null) return new { state = "logout" };
-                return new
-                {
-                    state = "ok", name = session.Email, promo = _promos.GetValueOrDefault(session.Owner, ""), avatar = false,
-                    devices = new { connected = Machines(session.Owner).Count, limit = MaxDevices }
-                };
-            case "/api/avatar":
-                return new { state = session == null ? "logout" : "none" };
-            case "/api/promo":
-                if (session == null) return new { state = "logout" };
-                _promos[session.Owner] = S(b, "code");
-                return new { state = "ok" };
+                return new { state = "ok", name = session.Email, devices = new { connected = Machines(session.Owner).Count, limit = MaxDevices } };
             case "/api/history/upload":
             {
                 if (session == null) return new { state = "logout" };

@@ -1,3 +1,4 @@
+// Starts the stand-in for the AcMonitor account, licence, trial and sign-in server (AccountServer.cs) on 127.0.0.1:
 // dotnet run --project stubs/AccountServer -- 5077
 // Then start AcMonitor with ACMONITOR_SERVER=http://127.0.0.1:5077. Ctrl+C stops the stand-in.
 using AcMonitor.Stubs;

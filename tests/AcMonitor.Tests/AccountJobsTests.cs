@@ -5,6 +5,7 @@ using System.Text;
 using AcMonitor.Monitoring;
 using AcMonitor.Settings;
 using AcMonitor.Stubs;
+using AcMonitor.Updates;
 
 namespace AcMonitor.Tests;
 
@@ -68,6 +69,9 @@ public sealed class AccountJobsTests : IDisposable
         Assert.Equal(Trial.StartResult.NoServer, await Trial.StartAsync());
         Assert.False(Trial.Used);
         Assert.False(Edition.IsPro);
+        // the setting only replaces the address: slashes alone leave the real server (and its checks) in force
+        Environment.SetEnvironmentVariable("ACMONITOR_SERVER", "/");
+        Assert.True(Account.Configured);
     }
 
     [Fact]
@@ -153,6 +157,8 @@ public sealed class AccountJobsTests : IDisposable
             Assert.Equal(["bench", "session"], _server.History(owner).Select(r => r.GetProperty("kind").GetString()).Order());
 
             var bench = SessionHistory.Load(5000).Single(r => r.FilePath == saved[1]);
+            Assert.Equal(new HistorySyncResult(true, ""), await HistorySync.ApplyNotesAsync(new HistoryNoteChange([bench], "ровно"), owner));
+            Assert.Equal("ровно", _server.History(owner).Single(r => r.GetProperty("kind").GetString() == "bench").GetProperty("note").GetString());
             Assert.True(HistorySync.Remove(bench, owner));
             Assert.False(File.Exists(saved[1]));
             await HistorySync.RunAsync();

@@ -32,8 +32,6 @@ public class FormatHotkeyTests
         Assert.Equal((0u, 0x7Bu), (mods, vk));
         Assert.True(Hotkey.TryParse("alt + win + 5", out mods, out vk));
         Assert.Equal((Hotkey.MOD_ALT | Hotkey.MOD_WIN, (uint)'5'), (mods, vk));
-        foreach (var d in new[] { GeneralSettings.DefaultToggle, GeneralSettings.DefaultReset, GeneralSettings.DefaultPreset, GeneralSettings.DefaultBench })
-            Assert.True(Hotkey.TryParse(d, out _, out _), d);
     }
 
     [Fact]

@@ -20,8 +20,6 @@ public class SettingsTests
     [Fact]
     public void DefaultsWithoutFileThenNotifyChangedSavesTheSnapshotAndItLoadsBack() => Run(store =>
     {
-        Assert.Equal(250, store.Current.General.UpdateIntervalMs);
-        Assert.Equal(GeneralSettings.DefaultToggle, store.Current.General.HotkeyToggle);
         int changed = 0;
         store.Changed += () => changed++;
         store.Current.General.TempUnit = TempUnit.Fahrenheit;

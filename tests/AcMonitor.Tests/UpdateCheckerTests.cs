@@ -53,14 +53,13 @@ public class UpdateCheckerTests
     [Fact]
     public async Task NoOfferWithoutDigestForBadTagOrForTheInstalledVersion()
     {
-        Assert.Equal("1.0.2", Edition.Version);
         var noDigest = await Check(Release("v1.2.0", null));
         Assert.Equal((false, false, "1.2.0"), (noDigest.Ok, noDigest.HasUpdate, noDigest.Latest));
         // "1.2" parses as a Version but is no x.y.z tag: refused even with a matching asset
         var badTag = await Check(Release("v1.2", Sha));
         Assert.Equal((false, false, ""), (badTag.Ok, badTag.HasUpdate, badTag.Latest));
-        var current = await Check(Release("v1.0.2", Sha));
-        Assert.Equal((true, false, "1.0.2"), (current.Ok, current.HasUpdate, current.Latest));
+        var current = await Check(Release("v" + Edition.Version, Sha));
+        Assert.Equal((true, false, Edition.Version), (current.Ok, current.HasUpdate, current.Latest));
     }
 
     [Fact]

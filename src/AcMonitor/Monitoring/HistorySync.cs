@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using AcMonitor.Settings;
 using AcMonitor.Updates;
 
@@ -102,6 +101,7 @@ internal static class HistorySync
                 stutters = record.Stutters,
                 gpuTempMax = SessionHistory.N(record.GpuTempMax),
                 cpuTempMax = SessionHistory.N(record.CpuTempMax),
+                note = record.BenchmarkNote,
                 points = Enumerable.Range(0, steps)
                     .Select(i => record.Points[steps == 1 ? 0 : i * (total - 1) / (steps - 1)])
                     .Where(p => p != null && p.Length > 1 && float.IsFinite(p[1]) && p[1] >= 0)
@@ -325,29 +325,21 @@ internal static class HistorySync
         return new HistorySyncResult(true, sent ? "" : Status());
     }
 
-    // Документ собирает Queue в черновой папке; поле note дописывается до того,
-    // как файл атомарно встанет в очередь, — выгрузка не увидит запись без заметки.
+    // Запись с заметкой заново встаёт в очередь той же Queue (документ несёт поле note), если её не удаляют.
     private static bool QueueNote(SessionRecord record, string owner)
     {
-        string draft = Path.Combine(Folder(owner + "|note"), RecordId(record.FilePath) + ".json");
-        string pending = Path.Combine(Folder(owner), Path.GetFileName(draft));
+        string pending = Path.Combine(Folder(owner), RecordId(record.FilePath) + ".json");
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(draft)!);
-            File.Delete(draft);
-            if (!Queue(record, record.FilePath, owner + "|note"))
-                return false;
-            var document = JsonNode.Parse(File.ReadAllText(draft))!;
-            document["note"] = record.BenchmarkNote;
-            File.WriteAllText(draft, document.ToJsonString());
             lock (QueueGate)
             {
                 if (File.Exists(Path.ChangeExtension(pending, ".delete")))
                     return false;
                 Directory.CreateDirectory(Folder(owner));
-                File.Delete(Path.ChangeExtension(pending, ".sent"));
-                File.Delete(Path.ChangeExtension(pending, ".rejected"));
-                File.Move(draft, pending, true);
+                foreach (string done in new[] { ".json", ".sent", ".rejected" })
+                    File.Delete(Path.ChangeExtension(pending, done));
+                if (!Queue(record, record.FilePath, owner))
+                    return false;
             }
             _owner = owner;
             _state = "queued";

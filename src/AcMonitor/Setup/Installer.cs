@@ -73,7 +73,7 @@ public static class Installer
     static string StartMenuLink => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "AcMonitor.lnk");
 
-    static string DesktopLink => Path.Combine(
+    internal static string DesktopLink => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "AcMonitor.lnk");
 
     // ------------------------------------------------------------------

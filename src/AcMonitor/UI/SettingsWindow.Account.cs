@@ -31,6 +31,7 @@ public sealed partial class SettingsWindow
     /// <summary>Отмечает пункт страницы в меню; если нажатая кнопка исчезла при перестройке, фокус переходит на этот пункт.</summary>
     private void SelectVisual(string key)
     {
+        if (_current != key) return;
         var item = _navItems.FirstOrDefault(i => (string)i.Tag == key);
         if (item == null) return;
         item.IsChecked = true;
@@ -55,7 +56,8 @@ public sealed partial class SettingsWindow
 
     private void OpenGiftPurchase() => new AccountActions { window = this }.GiftPro();
 
-    /// <summary>Начало долгого действия: текст под заголовком страницы, страница недоступна до BusySet(false).</summary>
+    /// <summary>Начало долгого действия: текст под заголовком страницы, страница недоступна до BusySet(false);
+    /// видимая кнопка «Отмена» остаётся доступной — она прерывает ожидание.</summary>
     private void BusyStart(string text)
     {
         BusySet(true);
@@ -65,13 +67,21 @@ public sealed partial class SettingsWindow
 
     private void BusySet(bool busy)
     {
-        if (busy && _busyParts == null) _busyParts = _page.Children.OfType<UIElement>().ToArray();
+        if (busy && _busyParts == null) _busyParts = BusyParts(_page).ToArray();
         foreach (var part in _busyParts ?? Array.Empty<UIElement>()) part.IsEnabled = !busy;
         Cursor = busy ? Cursors.AppStarting : null;
         if (busy) return;
         _busyParts = null;
         if (_busyText != null && _pageSub.Text == _busyText) _pageSub.Text = _busySubBefore;
         _busyText = _busySubBefore = null;
+    }
+
+    private static IEnumerable<UIElement> BusyParts(DependencyObject root)
+    {
+        static bool Cancel(Button b) => b.Visibility == Visibility.Visible && b.Content is TextBlock { Text: var t } && t == L.T("Отмена");
+        foreach (var part in LogicalTreeHelper.GetChildren(root).OfType<UIElement>())
+            if (FindLogical<Button>(part, Cancel) != null) foreach (var inner in BusyParts(part)) yield return inner;
+            else if (part is not Button b || !Cancel(b)) yield return part;
     }
 
     /// <summary>Показывает ответ на промокод: ошибкой (true) или обычным сообщением (false).</summary>

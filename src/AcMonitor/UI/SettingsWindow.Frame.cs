@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -156,7 +155,7 @@ public sealed partial class SettingsWindow : Window
         // Пока окно активно, горячие клавиши приложения отпущены: сочетания приходят в поля окна.
         Activated += (_, _) => { _app.SuspendHotkeys(true); RefreshHotkeyInfo(); };
         Deactivated += (_, _) => _app.SuspendHotkeys(false);
-        Closed += (_, _) => _app.SuspendHotkeys(false);
+        Closed += (_, _) => { _app.SuspendHotkeys(false); _login?.Cancel(); };
 
         ShowPage(_current);
     }
@@ -272,7 +271,7 @@ public sealed partial class SettingsWindow : Window
             else if (key == Key.Back) Done("");
             else if (HotkeyText(key) is { } combo) Done(combo);
         };
-        return Row(label, box, null);
+        return Row(label, box);
     }
 
     /// <summary>Сочетание в виде Hotkey (<c>Ctrl+Shift+O</c>, <c>Alt+F10</c>, <c>F12</c>); null — ещё не сочетание.</summary>
@@ -298,11 +297,7 @@ public sealed partial class SettingsWindow : Window
 
     private static int IntervalIndex(int ms) => ms switch { 100 => 0, 500 => 2, 1000 => 3, _ => 1 };
 
-    private static void OpenUrl(string url)
-    {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception ex) { App.Log(ex); }
-    }
+    private static void OpenUrl(string url) => Account.Open(url);
 
     private static void OpenFolder(string path)
     {

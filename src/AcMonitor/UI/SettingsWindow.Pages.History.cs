@@ -334,7 +334,6 @@ public sealed partial class SettingsWindow : Window
             }
             edit.Visibility = Visibility.Collapsed;
             summary.Visibility = Visibility.Visible;
-            _hist = null;
             refresh();
         }
         void InputKeyDown(object? sender, KeyEventArgs e)

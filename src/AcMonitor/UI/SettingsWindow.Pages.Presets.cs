@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using AcMonitor.Settings;
-using PresetList = AcMonitor.Settings.Presets;
 
 namespace AcMonitor.UI;
 
@@ -19,13 +18,13 @@ public sealed partial class SettingsWindow
         string key = S.General.KeyPreset();
         ready.Children.Add(Note(L.T("Пресет меняет только состав показателей и режим оверлея — положение, масштаб, шрифт и цвета остаются вашими. ") +
             L.T("В игре пресеты переключаются клавишами ") + (string.IsNullOrEmpty(key) ? L.T("(не заданы)") : key) + "."));
-        foreach (var p in PresetList.Builtin)
-            ready.Children.Add(PresetRow(p.Name, PresetList.Display(p.Name), L.T(p.Description)));
+        foreach (var p in Presets.Builtin)
+            ready.Children.Add(PresetRow(p.Name, Presets.Display(p.Name), L.T(p.Description)));
 
         var line = Card(L.T("Состав строки"));
         line.Children.Add(Note(L.T("Готовые наборы для строки: от одного FPS до полной детализации. Показатели можно потом донастроить в разделах слева.")));
-        foreach (var p in PresetList.Lines)
-            line.Children.Add(PresetRow(p.Name, L.T(p.Name.Substring(PresetList.LinePrefix.Length)), L.T(p.Description)));
+        foreach (var p in Presets.Lines)
+            line.Children.Add(PresetRow(p.Name, L.T(p.Name.Substring(Presets.LinePrefix.Length)), L.T(p.Description)));
 
         UserPresetsCard();
         GameProfilesCard();
@@ -98,7 +97,7 @@ public sealed partial class SettingsWindow
         row.Children.Add(text);
         var apply = ActionButton(L.T("Применить"), false, () =>
         {
-            if (PresetList.ApplyNamed(S, name)) PresetsChanged();
+            if (Presets.ApplyNamed(S, name)) PresetsChanged();
         });
         Grid.SetColumn(apply, 1);
         row.Children.Add(apply);
@@ -114,8 +113,8 @@ public sealed partial class SettingsWindow
     {
         string name = (text ?? "").Trim();
         if (name.Length == 0) { Dialog.Info(this, L.T("Введите название пресета.")); return; }
-        if (PresetList.Builtin.Concat(PresetList.Lines).Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
-                                                               || string.Equals(PresetList.Display(p.Name), name, StringComparison.OrdinalIgnoreCase)))
+        if (Presets.Builtin.Concat(Presets.Lines).Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
+                                                               || string.Equals(Presets.Display(p.Name), name, StringComparison.OrdinalIgnoreCase)))
         { Dialog.Info(this, L.T("Так называется готовый пресет — выберите другое название.")); return; }
         var existing = S.UserPresets.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
         if (existing != null && !Dialog.Confirm(this, L.T("Пресет «") + existing.Name + L.T("» уже есть. Перезаписать его текущими показателями?"),

@@ -189,12 +189,13 @@ public sealed partial class SettingsWindow : CWindow
 			var buttons = new WrapPanel();
 			buttons.Children.Add(AboutButton(L.T("Войти через браузер"), true, () =>
 			{
+				cancel.Visibility = Visibility.Visible;
 				BusyStart(L.T("Вход в ") + Edition.AppName + "…");
 				Async.Run(async () =>
 				{
 					string error;
 					try { error = await Account.StartAsync((_login = new()).Token); }
-					finally { BusySet(false); }
+					finally { BusySet(false); cancel.Visibility = Visibility.Collapsed; }
 					if (error.Length == 0) return;
 					Dispatcher.Invoke(() =>
 					{
@@ -210,7 +211,7 @@ public sealed partial class SettingsWindow : CWindow
 			buttons.Children.Add(AboutButton(L.T("Войти через Telegram"), false, () => { Account.OpenBot(); Dispatcher.Invoke(() => { if (IsLoaded) SoftClose(); }); }, icon: "send"));
 			var registration = new StackPanel { Visibility = Visibility.Collapsed };
 			buttons.Children.Add(AboutButton(L.T("Регистрация"), false, () => registration.Visibility = registration.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible, icon: "register"));
-			PopulateRegistration(registration, buttons, () => { buttons.Visibility = Visibility.Collapsed; registration.Visibility = Visibility.Collapsed; });
+			PopulateRegistration(registration, buttons, () => { buttons.Visibility = Visibility.Collapsed; manageDevices.Visibility = Visibility.Visible; });
 			stack.Children.Add(buttons);
 			stack.Children.Add(registration);
 			btnRow.Children.Add(cancel);
@@ -251,7 +252,7 @@ public sealed partial class SettingsWindow : CWindow
 				message.Text = result.Retry ? L.T("Письмо уже отправлено. Введите его код.") : L.T("Письмо отправлено. Введите 6-значный код.");
 				label.Text = "";
 				form.Children.Insert(0, label);
-				buttons.Visibility = Visibility.Collapsed;
+				signInButtons.Visibility = Visibility.Collapsed;
 				input.Focus();
 				return;
 			}
@@ -280,7 +281,7 @@ public sealed partial class SettingsWindow : CWindow
 			message.Text = "";
 			label.Text = L.T("Электронная почта");
 			form.Children.Insert(0, label);
-			buttons.Visibility = Visibility.Visible;
+			signInButtons.Visibility = Visibility.Visible;
 		});
 		buttons.Children.Add(submit);
 		buttons.Children.Add(back);
