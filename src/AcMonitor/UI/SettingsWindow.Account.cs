@@ -38,12 +38,8 @@ public sealed partial class SettingsWindow
         if (!IsKeyboardFocusWithin) item.Focus();
     }
 
-    /// <summary>Закрыть окно, прервав ожидание входа: программа остаётся в трее.</summary>
-    private void SoftClose()
-    {
-        _login?.Cancel();
-        Close();
-    }
+    /// <summary>Закрыть окно (его Closed прерывает ожидание входа): программа остаётся в трее.</summary>
+    private void SoftClose() => Close();
 
     private void SignOut()
     {
