@@ -70,7 +70,7 @@ public static class Perf
                 {
                     TimeSpan cur;
                     try { cur = t.TotalProcessorTime; } catch { continue; }
-                    _last.TryGetValue(t.Id, out var prevT);
+                    if (!_last.TryGetValue(t.Id, out var prevT)) prevT = cur; // первый замер потока: его прежнее время не относится к интервалу
                     _last[t.Id] = cur;
                     if (_threads.TryGetValue(t.Id, out var name))
                     {

@@ -21,6 +21,7 @@ public sealed class Toast : Window
     private static readonly List<Toast> Open = new();
     private readonly DispatcherTimer _timer;
     private bool _closing;
+    private double _topTarget;
 
     public static void Show(string title, string text, int kind, string? action, Action? onAction, int seconds = 10)
     {
@@ -129,10 +130,10 @@ public sealed class Toast : Window
         // Açık toast'ların en üsttekinin tepesine otur (kart kenar boşlukları
         // aradaki mesafeyi sağlar). Çakışma kalmaz.
         double floorBottom = wa.Bottom;
-        foreach (var t in Open) floorBottom = Math.Min(floorBottom, t.Top + 6);
+        foreach (var t in Open) floorBottom = Math.Min(floorBottom, t._topTarget + 6);
 
         Left = wa.Right - ActualWidth;
-        double topTarget = floorBottom - ActualHeight;
+        double topTarget = _topTarget = floorBottom - ActualHeight;
         Top = topTarget + 30;
         Opacity = 0;
         Open.Add(this);

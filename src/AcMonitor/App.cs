@@ -614,7 +614,13 @@ public partial class App : System.Windows.Application
 
     public void SendReport(string report)
     {
-        try { System.Windows.Clipboard.SetText(report); } catch { }
+        try { System.Windows.Clipboard.SetText(report); }
+        catch
+        {
+            Toast.Show(L.T("Не удалось скопировать отчёт"), L.T("Буфер обмена занят другой программой. Попробуйте ещё раз."), 1,
+                L.T("Повторить"), () => SendReport(report), 30);
+            return;
+        }
         try { Process.Start(new ProcessStartInfo("https://discord.example/users/000000000000000000") { UseShellExecute = true }); } catch { }
         Toast.Show(L.T("Отчёт скопирован"), L.T("Вставьте его в личные сообщения автору в Discord (Ctrl+V)."), 2, null, null, 10);
     }
@@ -1013,7 +1019,7 @@ public partial class App : System.Windows.Application
         catch (UnauthorizedAccessException) { }
     }
 
-    public async void InstallPawnIo(Action<string> status)
+    public async Task InstallPawnIo(Action<string> status)
     {
         var setup = PawnIoSetupPath();
         if (setup == null)

@@ -891,6 +891,8 @@ public static class L
         ["Скопировать отчёт и открыть Discord"] = "Copy report and open Discord",
         ["Отчёт скопирован"] = "Report copied",
         ["Вставьте его в личные сообщения автору в Discord (Ctrl+V)."] = "Paste it into a direct message to the author on Discord (Ctrl+V).",
+        ["Не удалось скопировать отчёт"] = "Could not copy the report",
+        ["Буфер обмена занят другой программой. Попробуйте ещё раз."] = "The clipboard is in use by another program. Try again.",
 
         // ---------- version kept for what's-new ----------
         ["Что нового"] = "What's new",

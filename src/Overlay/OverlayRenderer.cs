@@ -178,7 +178,7 @@ public sealed class OverlayRenderer : FrameworkElement
         if (!string.IsNullOrEmpty(D.Toast))
         {
             BeginBlock(false);
-            double sz = Measure(D.Toast, _fs * 0.95, true);
+            double sz = Math.Min(Measure(D.Toast, _fs * 0.95, true), _x1 - _x0);
             Text(D.Toast, (_x0 + _x1 - sz) / 2.0, _y, _fs * 0.95, Brush("#FF8A2A"), bold: true, maxWidth: _x1 - _x0);
             _y += _lineH;
         }

@@ -46,11 +46,12 @@ public sealed partial class SettingsWindow : Window
                                     FontWeight = FontWeights.SemiBold, FontSize = 13 }
         };
         bool busy = false;
-        btn.MouseLeftButtonUp += (_, _) => {
+        btn.MouseLeftButtonUp += async (_, _) => {
             if (busy) return;
             busy = true; btn.Opacity = .5;
             // Status lines come from a background thread — hop to the UI dispatcher before touching them.
-            _app.InstallPawnIo(msg => Dispatcher.BeginInvoke(() => { status.Text = msg; status.Visibility = Visibility.Visible; }));
+            await _app.InstallPawnIo(msg => Dispatcher.BeginInvoke(() => { status.Text = msg; status.Visibility = Visibility.Visible; }));
+            busy = false; btn.Opacity = 1;   // не вышло — кнопку можно нажать снова
         };
         c.Children.Add(btn);
         c.Children.Add(status);

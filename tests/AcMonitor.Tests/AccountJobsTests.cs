@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using AcMonitor.Monitoring;
 using AcMonitor.Settings;
 using AcMonitor.Stubs;
@@ -159,6 +160,23 @@ public sealed class AccountJobsTests : IDisposable
             var bench = SessionHistory.Load(5000).Single(r => r.FilePath == saved[1]);
             Assert.Equal(new HistorySyncResult(true, ""), await HistorySync.ApplyNotesAsync(new HistoryNoteChange([bench], "ровно"), owner));
             Assert.Equal("ровно", _server.History(owner).Single(r => r.GetProperty("kind").GetString() == "bench").GetProperty("note").GetString());
+            // a note saved while its record's upload waits for the reply goes out after it, not dropped with it
+            using (var held = new HttpListener())
+            {
+                string url = "http://127.0.0.1:" + FreePort();
+                held.Prefixes.Add(url + "/");
+                held.Start();
+                Environment.SetEnvironmentVariable("ACMONITOR_SERVER", url);
+                var first = HistorySync.ApplyNotesAsync(new HistoryNoteChange([bench], "A"), owner);
+                var upload = await held.GetContextAsync();
+                await HistorySync.ApplyNotesAsync(new HistoryNoteChange([bench], "B"), owner);
+                var second = held.GetContextAsync();
+                Assert.Equal("A", Accept(upload));
+                Assert.Same(second, await Task.WhenAny(second, first));
+                Assert.Equal("B", Accept(await second));
+                Assert.Equal(new HistorySyncResult(true, ""), await first);
+                Environment.SetEnvironmentVariable("ACMONITOR_SERVER", _server.Url);
+            }
             Assert.True(HistorySync.Remove(bench, owner));
             Assert.False(File.Exists(saved[1]));
             await HistorySync.RunAsync();
@@ -177,6 +195,17 @@ public sealed class AccountJobsTests : IDisposable
                 Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(owner))));
             if (owner != "" && Directory.Exists(queue)) Directory.Delete(queue, true);
         }
+    }
+
+    // Answers a held history upload as the server does: every record accepted. Returns the record's note.
+    private static string? Accept(HttpListenerContext ctx)
+    {
+        var records = JsonSerializer.Deserialize<JsonElement>(new StreamReader(ctx.Request.InputStream).ReadToEnd())
+            .GetProperty("records").EnumerateArray().ToArray();
+        ctx.Response.OutputStream.Write(JsonSerializer.SerializeToUtf8Bytes(
+            new { state = "ok", accepted = records.Select(r => r.GetProperty("id").GetString()) }));
+        ctx.Response.Close();
+        return records.Single().GetProperty("note").GetString();
     }
 
     [Fact]

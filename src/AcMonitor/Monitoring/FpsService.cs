@@ -94,7 +94,7 @@ namespace AcMonitor.Monitoring
         void Loop()
         {
             int fails = 0;
-            while (!_stopping)
+            while (!_stopping && _thread == Thread.CurrentThread)
             {
                 try
                 {
@@ -128,6 +128,7 @@ namespace AcMonitor.Monitoring
                     }
                 }
                 catch (Exception ex) { fails++; Status = L.T("Ошибка трассировки: ") + ex.Message; }
+                if (_thread != Thread.CurrentThread) { return; } // Stop и новый Start: дальше работает только новый цикл
                 _session = null;
                 if (_stopping) { return; }
                 // сессия оборвалась — переподнимаем с нарастающей паузой

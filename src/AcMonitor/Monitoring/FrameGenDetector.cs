@@ -14,6 +14,7 @@ namespace AcMonitor.Monitoring
         static readonly ConcurrentDictionary<string, string> Cache =
             new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         static readonly ConcurrentDictionary<int, string> ByPid = new ConcurrentDictionary<int, string>();
+        static readonly ConcurrentDictionary<int, string> ExeByPid = new ConcurrentDictionary<int, string>(); // pid после выхода игры достаётся другой
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
@@ -28,7 +29,7 @@ namespace AcMonitor.Monitoring
         {
             if (pid == 0) { return ""; }
             string v;
-            if (ByPid.TryGetValue(pid, out v)) { return v; }
+            if (ByPid.TryGetValue(pid, out v) && (!ExeByPid.TryGetValue(pid, out string was) || was == ExePath(pid))) { return v; }
             ByPid[pid] = "";
             Task.Run(delegate
             {
@@ -37,6 +38,7 @@ namespace AcMonitor.Monitoring
                 string r;
                 if (!Cache.TryGetValue(exe, out r)) { r = Scan(exe, nvidiaGpu); Cache[exe] = r; }
                 ByPid[pid] = r;
+                ExeByPid[pid] = exe;
             });
             return "";
         }

@@ -276,16 +276,22 @@ internal static class HistorySync
                         string? file = Array.Find(files, f => Path.GetFileNameWithoutExtension(f) == item.GetString());
                         if (file == null)
                             continue;
-                        if (outcome == "accepted")
+                        lock (QueueGate)
                         {
-                            File.WriteAllText(Path.ChangeExtension(file, ".sent"), "");
-                            File.Delete(file);
-                        }
-                        else
-                        {
-                            // An invalid record is moved out of the pending path. Its JSON stays for diagnostics.
-                            File.Move(file, Path.ChangeExtension(file, ".rejected"), true);
-                            failed = true;
+                            // A note saved during the upload queued a newer document: it waits for the next round.
+                            if (File.Exists(file) && File.ReadAllText(file) != records[Array.IndexOf(files, file)].GetRawText())
+                                continue;
+                            if (outcome == "accepted")
+                            {
+                                File.WriteAllText(Path.ChangeExtension(file, ".sent"), "");
+                                File.Delete(file);
+                            }
+                            else
+                            {
+                                // An invalid record is moved out of the pending path. Its JSON stays for diagnostics.
+                                File.Move(file, Path.ChangeExtension(file, ".rejected"), true);
+                                failed = true;
+                            }
                         }
                     }
                 }

@@ -169,22 +169,27 @@ public sealed class SessionTracker
             sb.AppendLine();
             sb.AppendLine("AcMonitor v" + Edition.Version + " · by Ixvarel");
 
-            if (pro) File.WriteAllText(report, sb.ToString(), new UTF8Encoding(true));
-
-            // CSV: один ряд на сессию
-            string csv = Path.Combine(Folder, "sessions.csv");
-            bool fresh = !File.Exists(csv);
-            if (pro)
-            using (var w = new StreamWriter(csv, true, new UTF8Encoding(true)))
+            // занятый другой программой TXT или CSV не отменяет запись сессии в историю
+            try
             {
-                if (fresh) w.WriteLine(L.T("Дата;Игра;Длительность, мин;FPS средний;1% Low;0.1% Low;FPS мин;FPS макс;Реальные кадры;Генерация;Статтеры;GPU темп. макс;GPU Вт средн.;CPU темп. макс;CPU Вт средн."));
-                w.WriteLine(string.Join(";",
-                    Start.ToString("dd.MM.yyyy HH:mm", Inv), Game,
-                    dur.TotalMinutes.ToString("0.0", Inv).Replace('.', ','),
-                    I(avg), I(low1), I(low01), I(_fps.Min), I(_fps.Max),
-                    _real.N > 0 ? I(_real.Avg) : "", _fg, stutters.ToString(Inv),
-                    I(_gpuTemp.Max), I(_gpuPow.Avg), I(_cpuTemp.Max), I(_cpuPow.Avg)));
+                if (pro) File.WriteAllText(report, sb.ToString(), new UTF8Encoding(true));
+
+                // CSV: один ряд на сессию
+                string csv = Path.Combine(Folder, "sessions.csv");
+                bool fresh = !File.Exists(csv);
+                if (pro)
+                using (var w = new StreamWriter(csv, true, new UTF8Encoding(true)))
+                {
+                    if (fresh) w.WriteLine(L.T("Дата;Игра;Длительность, мин;FPS средний;1% Low;0.1% Low;FPS мин;FPS макс;Реальные кадры;Генерация;Статтеры;GPU темп. макс;GPU Вт средн.;CPU темп. макс;CPU Вт средн."));
+                    w.WriteLine(string.Join(";",
+                        Start.ToString("dd.MM.yyyy HH:mm", Inv), Game,
+                        dur.TotalMinutes.ToString("0.0", Inv).Replace('.', ','),
+                        I(avg), I(low1), I(low01), I(_fps.Min), I(_fps.Max),
+                        _real.N > 0 ? I(_real.Avg) : "", _fg, stutters.ToString(Inv),
+                        I(_gpuTemp.Max), I(_gpuPow.Avg), I(_cpuTemp.Max), I(_cpuPow.Avg)));
+                }
             }
+            catch (Exception ex) { App.Log(ex); }
 
             FlushBucket();
             // Та же сессия — в историю (с графиком); сбои не мешают CSV/TXT-отчётам

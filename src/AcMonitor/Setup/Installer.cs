@@ -212,7 +212,7 @@ public static class Installer
                     File.Move(temp, destination, true);
                     return;
                 }
-                catch (IOException) when (attempt < 9)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && attempt < 9)
                 {
                     System.Threading.Thread.Sleep(500);
                 }

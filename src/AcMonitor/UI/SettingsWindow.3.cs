@@ -184,10 +184,11 @@ public sealed partial class SettingsWindow : Window
         var coloring = Card(L.T("Цвет числа FPS"));
         coloring.Children.Add(RowToggle(L.T("Цвет по значению"), () => S.Fps.ColorByValue, v => S.Fps.ColorByValue = v,
             L.T("Число FPS меняет цвет: ниже нижнего порога — красное, между порогами — жёлтое, выше верхнего — зелёное.")));
+        Action? relegend = null;
         coloring.Children.Add(RowSlider(L.T("Нижний порог (красный)"), 10, 240, 5, " FPS", () => S.Fps.FpsLow,
-            v => { S.Fps.FpsLow = (int)v; if (S.Fps.FpsHigh < S.Fps.FpsLow + 5) S.Fps.FpsHigh = S.Fps.FpsLow + 5; }));
+            v => { S.Fps.FpsLow = (int)v; if (S.Fps.FpsHigh < S.Fps.FpsLow + 5) S.Fps.FpsHigh = S.Fps.FpsLow + 5; relegend?.Invoke(); }));
         coloring.Children.Add(RowSlider(L.T("Верхний порог (зелёный)"), 30, 360, 5, " FPS", () => S.Fps.FpsHigh,
-            v => S.Fps.FpsHigh = Math.Max((int)v, S.Fps.FpsLow + 5)));
+            v => { S.Fps.FpsHigh = Math.Max((int)v, S.Fps.FpsLow + 5); relegend?.Invoke(); }));
         var legend = new System.Windows.Controls.TextBlock
         {
             FontSize = 12.5, Margin = new Thickness(0, 4, 0, 6), TextWrapping = System.Windows.TextWrapping.Wrap
@@ -198,6 +199,7 @@ public sealed partial class SettingsWindow : Window
         legend.Inlines.Add(red);
         legend.Inlines.Add(yellow);
         legend.Inlines.Add(green);
+        relegend = () => { red.Text = L.T("● ниже ") + S.Fps.FpsLow; yellow.Text = "    ● " + S.Fps.FpsLow + "–" + S.Fps.FpsHigh; green.Text = L.T("    ● от ") + S.Fps.FpsHigh + L.T(" и выше"); };
         coloring.Children.Add(legend);
 
         var fpsAppearance = Card(L.T("Внешний вид"));

@@ -373,8 +373,9 @@ namespace AcMonitor.Monitoring
         {
             _run = false;
             _wake.Set();
-            try { if (_thread != null) _thread.Join(1500); } catch { }
-            try { if (_pc != null) _pc.Close(); } catch { }
+            bool stopped = true;
+            try { if (_thread != null) stopped = _thread.Join(1500); } catch { }
+            try { if (_pc != null && stopped) _pc.Close(); } catch { } // датчики ещё опрашиваются: не закрываем их из-под потока
             try { if (_perfCpu != null) _perfCpu.Dispose(); } catch { }
         }
     }
