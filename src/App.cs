@@ -544,7 +544,7 @@ public partial class App : System.Windows.Application
         if (Fps.BenchRunning) return;     // во время бенчмарка не отвлекаем
         g.TrialOffered = true;
         Store.NotifyChanged();
-        Toast.Show(L.T("Попробуйте Pro бесплатно — ") + 3 + L.T(" дня"),
+        Toast.Show(L.T("Попробуйте Pro бесплатно — ") + Trial.Days + L.T(" дня"),
             L.T("Свои цвета и шрифт оверлея, свои пресеты и горячие клавиши, профили игр и скрытие от записи. Один раз на компьютер, без ключа."),
             1, L.T("Попробовать Pro"), async () =>
         {

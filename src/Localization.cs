@@ -1045,8 +1045,8 @@ public static class L
     /// <summary>Windows UI language is a Russian-script language (ru/uk/be/kk).</summary>
     public static bool IsRussianSystem()
     {
-        var en = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
-        return en == "ru" || en == "uk" || en == "be" || en == "kk";
+        var lang = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
+        return lang == "ru" || lang == "uk" || lang == "be" || lang == "kk";
     }
 
     /// <summary>Translate a Russian UI string to English when required; Russian otherwise.</summary>
