@@ -342,9 +342,9 @@ namespace AcMonitor.Monitoring
                 if (double.IsNaN(cea) && sCoreEff.Length > 0)
                 { double s = 0; int n = 0; foreach (ISensor e in sCoreEff) { double v = V(e); if (!double.IsNaN(v)) { s += v; n++; } } if (n > 0) cea = s / n; }
                 r.CpuEffClock = Pos(cea);
-                var fcl = new double[sCoreLoads.Length]; // загрузка ядра = среднее по датчикам его группы
-                for (int i = 0; i < sCoreLoads.Length; i++) { double sum = 0; int cnt = 0; foreach (ISensor fcs in sCoreLoads[i]) { double fv = V(fcs); if (!double.IsNaN(fv)) { sum += fv; cnt++; } } fcl[i] = cnt > 0 ? sum / cnt : double.NaN; }
-                r.CoreLoads = fcl;
+                var loads = new double[sCoreLoads.Length]; // загрузка ядра = среднее по датчикам его группы
+                for (int i = 0; i < sCoreLoads.Length; i++) { double sum = 0; int cnt = 0; foreach (ISensor x in sCoreLoads[i]) { double v = V(x); if (!double.IsNaN(v)) { sum += v; cnt++; } } loads[i] = cnt > 0 ? sum / cnt : double.NaN; }
+                r.CoreLoads = loads;
                 r.CpuSensorsLimited = _updates > 3 && double.IsNaN(r.CpuTemp);
                 for (int k = 0; k < r.CcdTemps.Length; k++) r.CcdTemps[k] = Pos(r.CcdTemps[k]);
                 for (int k = 0; k < r.CoreClocks.Length; k++) r.CoreClocks[k] = Pos(r.CoreClocks[k]);

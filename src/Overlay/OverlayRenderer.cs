@@ -10,7 +10,6 @@ using AcMonitor.Monitoring;
 using AcMonitor.Settings;
 using Media = System.Windows.Media;
 using MFormat = AcMonitor.Monitoring.Format;
-using MInterlocked = System.Threading.Interlocked;
 
 namespace AcMonitor.Overlay;
 
@@ -106,11 +105,11 @@ public sealed class OverlayRenderer : FrameworkElement
 
         if (!force && _drawing is not null && h == _lastHash)
         {
-            MInterlocked.Increment(ref Perf.RenderSkips);
+            Interlocked.Increment(ref Perf.RenderSkips);
             return; // данные те же — пересобирать нечего
         }
 
-        MInterlocked.Increment(ref Perf.Renders);
+        Interlocked.Increment(ref Perf.Renders);
         _lastHash = h;
 
         var full = new DrawingGroup();
@@ -399,8 +398,7 @@ public sealed class OverlayRenderer : FrameworkElement
         if (stats.Count > 0)
         {
             string full = string.Join("   ", stats);
-            double fs88 = _fs * 0.88;
-            if (stats.Count > 1 && Measure(full, fs88, false) > _x1 - _x0)
+            if (stats.Count > 1 && Measure(full, _fs * 0.88, false) > _x1 - _x0)
             {
                 // показатели не влезают в одну строку: разбиваем
                 SmallLine(string.Join("   ", stats.GetRange(0, stats.Count - 1)), tb);
