@@ -102,14 +102,14 @@ public sealed class LineChart : FrameworkElement
 
         _plot = new Rect(left, top, plotW, plotH);
         _timeMax = t;
-        double fDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
+        double pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         const int gridSteps = 3;
         for (int i = 0; i <= gridSteps; i++)
         {
             double value = lo + (yhi - lo) * i / gridSteps, y = top + plotH - plotH * i / gridSteps;
             dc.DrawLine(Grid, new(left, y), new(left + plotW, y));
             var ft = new FormattedText(Math.Round(value).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + _unit,
-                System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Tf, 10, Theme.Sub, fDip);
+                System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Tf, 10, Theme.Sub, pixelsPerDip);
             dc.DrawText(ft, new(left - ft.Width - 5, y - ft.Height / 2));
         }
 
@@ -121,7 +121,7 @@ public sealed class LineChart : FrameworkElement
                 ? $"{(int)(seconds / 3600)}:{(int)(seconds % 3600 / 60):00}" + L.T(" ч")
                 : $"{(int)(seconds / 60)}:{(int)(seconds % 60):00}";
             var ft = new FormattedText(label, System.Globalization.CultureInfo.InvariantCulture,
-                FlowDirection.LeftToRight, Tf, 10, Theme.Sub, fDip);
+                FlowDirection.LeftToRight, Tf, 10, Theme.Sub, pixelsPerDip);
             double x = left + plotW * i / timeSteps;
             dc.DrawText(ft, new(x - (i == 0 ? 0 : i == timeSteps ? ft.Width : ft.Width / 2), top + plotH + 3));
         }

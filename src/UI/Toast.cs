@@ -78,7 +78,7 @@ public sealed class Toast : Window
             btn.MouseEnter += (_, _) => btn.Opacity = .88;
             btn.MouseLeave += (_, _) => btn.Opacity = 1;
             btn.MouseLeftButtonDown += (_, e) => e.Handled = true;
-            btn.MouseLeftButtonUp += (_, e) => { e.Handled = true; Hide2(); onAction?.Invoke(); };
+            btn.MouseLeftButtonUp += (_, e) => { e.Handled = true; Dismiss(); onAction?.Invoke(); };
             stack.Children.Add(btn);
         }
         Grid.SetColumn(stack, 1);
@@ -95,7 +95,7 @@ public sealed class Toast : Window
         close.MouseEnter += (_, _) => close.Background = Theme.Hover;
         close.MouseLeave += (_, _) => close.Background = Brushes.Transparent;
         close.MouseLeftButtonDown += (_, e) => e.Handled = true;
-        close.MouseLeftButtonUp += (_, e) => { e.Handled = true; Hide2(); };
+        close.MouseLeftButtonUp += (_, e) => { e.Handled = true; Dismiss(); };
         Grid.SetColumn(close, 2);
         grid.Children.Add(close);
 
@@ -114,10 +114,10 @@ public sealed class Toast : Window
         };
         Content = card;
 
-        MouseLeftButtonUp += (_, e) => { if (e.Handled) return; Hide2(); onAction?.Invoke(); };
+        MouseLeftButtonUp += (_, e) => { if (e.Handled) return; Dismiss(); onAction?.Invoke(); };
 
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
-        _timer.Tick += (_, _) => { if (!IsMouseOver) Hide2(); };
+        _timer.Tick += (_, _) => { if (!IsMouseOver) Dismiss(); };
         MouseLeave += (_, _) => { _timer.Stop(); _timer.Start(); };
     }
 
@@ -145,7 +145,7 @@ public sealed class Toast : Window
     }
 
     // ✕ butonu ve üzerine tıklama aynı çıkış animasyonunu kullanır.
-    private void Hide2()
+    private void Dismiss()
     {
         if (_closing) return;
         _closing = true;

@@ -117,8 +117,8 @@ public static class WhatsNew
         };
         ok.MouseEnter += (_, _) => ok.Opacity = 0.88;
         ok.MouseLeave += (_, _) => ok.Opacity = 1.0;
-        ok.MouseLeftButtonDown += (_, e2) => e2.Handled = true;
-        ok.MouseLeftButtonUp += (_, e2) => { e2.Handled = true; win.Close(); };
+        ok.MouseLeftButtonDown += (_, e) => e.Handled = true;
+        ok.MouseLeftButtonUp += (_, e) => { e.Handled = true; win.Close(); };
         panel.Children.Add(ok);
 
         // Оболочка-карточка.
@@ -130,9 +130,9 @@ public static class WhatsNew
             Child = panel,
             Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 0, Opacity = 0.6, Color = System.Windows.Media.Colors.Black }
         };
-        card.MouseLeftButtonDown += (_, e2) => { if (!e2.Handled) { try { win.DragMove(); } catch { } } };
+        card.MouseLeftButtonDown += (_, e) => { if (!e.Handled) { try { win.DragMove(); } catch { } } };
         win.Content = card;
-        win.KeyDown += (_, e2) => { if (e2.Key == Key.Enter || e2.Key == Key.Escape) win.Close(); };
+        win.KeyDown += (_, e) => { if (e.Key == Key.Enter || e.Key == Key.Escape) win.Close(); };
         win.Show();
     }
 }
