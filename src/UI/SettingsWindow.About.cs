@@ -40,7 +40,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageAbout()
     {
-        Title2(L.T("О приложении"), L.T("Обновления, аккаунт и поддержка"));
+        SetPageTitle(L.T("О приложении"), L.T("Обновления, аккаунт и поддержка"));
 
         var root = new StackPanel { MaxWidth = 1120 };
         root.Children.Add(AboutHero());

@@ -67,8 +67,8 @@ namespace AcMonitor.UI
                 if (av[c] > 0 && bv[c] > 0)
                 {
                     double d = (av[c] - bv[c]) / bv[c] * 100;
-                    string dd = d > 0.5 ? "+" : "";
-                    cell.Inlines.Add(new Run("  " + dd + Math.Round(d).ToString("0", HistInv) + "%") { Foreground = d > 0.5 ? B("#3DDC84") : d < -0.5 ? B("#FF5C5C") : Theme.Sub });
+                    string sign = d > 0.5 ? "+" : "";
+                    cell.Inlines.Add(new Run("  " + sign + Math.Round(d).ToString("0", HistInv) + "%") { Foreground = d > 0.5 ? B("#3DDC84") : d < -0.5 ? B("#FF5C5C") : Theme.Sub });
                 }
                 cell.Inlines.Add(new LineBreak());
                 cell.Inlines.Add(new Run(V(bv[c])) { Foreground = B("#4EA3FF"), FontWeight = FontWeights.SemiBold });
@@ -131,8 +131,7 @@ namespace AcMonitor.UI
             var sp = new StackPanel();
             sp.Children.Add(new TextBlock { Text = label, FontSize = 11.5, Foreground = Theme.Sub });
             sp.Children.Add(new TextBlock { Text = value, FontSize = 20, FontWeight = FontWeights.Bold, Foreground = B(color), Margin = new Thickness(0, 2, 0, 0) });
-            var bd = new Border { Child = sp, Background = Theme.Field, BorderBrush = Theme.Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(4) };
-            return bd;
+            return new Border { Child = sp, Background = Theme.Field, BorderBrush = Theme.Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10), Padding = new Thickness(12, 9, 12, 9), Margin = new Thickness(4) };
         }
 
         // Подпись графика с цветными кружками: "ДИНАМИКА FPS   ● эта запись   ● сравнение"
@@ -152,18 +151,18 @@ namespace AcMonitor.UI
 
         void GameProfilesCard()
         {
-            var marker = Card(L.T("Профили игр"));
-            marker.Children.Add(Note(L.T("Свой пресет для каждой игры: он включается сам, как только игра начинает выводить кадры. Например, в CS2 — только FPS строкой, в Cyberpunk — полный набор.")));
+            var card = Card(L.T("Профили игр"));
+            card.Children.Add(Note(L.T("Свой пресет для каждой игры: он включается сам, как только игра начинает выводить кадры. Например, в CS2 — только FPS строкой, в Cyberpunk — полный набор.")));
             if (!Edition.IsPro)
             {
-                LockNote(marker, L.T("Профили игр доступны в Pro.") + (S.GameProfiles.Count > 0 ? L.T(" Ваши профили (") + S.GameProfiles.Count + L.T(") сохранены и снова заработают с Pro.") : ""));
+                LockNote(card, L.T("Профили игр доступны в Pro.") + (S.GameProfiles.Count > 0 ? L.T(" Ваши профили (") + S.GameProfiles.Count + L.T(") сохранены и снова заработают с Pro.") : ""));
                 return;
             }
             var names = AcMonitor.Settings.Presets.AllNames(S); var arr = names.ToArray();
             var items = names.Select(AcMonitor.Settings.Presets.Display).ToArray();
-            foreach (var pr2 in S.GameProfiles.ToArray())
+            foreach (var p in S.GameProfiles.ToArray())
             {
-                var gp = pr2;
+                var gp = p;
                 var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
                 row.ColumnDefinitions.Add(new ColumnDefinition());
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -176,7 +175,7 @@ namespace AcMonitor.UI
                 presetDrop.Width = 270; Grid.SetColumn(presetDrop, 1); row.Children.Add(presetDrop);
                 var remove = ActionButton(L.T("Убрать"), false, () => { S.GameProfiles.Remove(gp); Changed(); ShowPage("presets"); }, danger: true);
                 Grid.SetColumn(remove, 2); row.Children.Add(remove);
-                marker.Children.Add(row);
+                card.Children.Add(row);
             }
             var addRow = new Grid { Margin = new Thickness(0, 8, 0, 4) };
             addRow.ColumnDefinitions.Add(new ColumnDefinition());
@@ -202,15 +201,15 @@ namespace AcMonitor.UI
                 Changed(); ShowPage("presets");
             });
             Grid.SetColumn(addBtn, 1); addRow.Children.Add(addBtn);
-            marker.Children.Add(addRow);
+            card.Children.Add(addRow);
             if (!string.IsNullOrEmpty(_app.LastGameExe))
-                marker.Children.Add(Note(L.T("Подставлена последняя игра: ") + _app.LastGameExe + L.T(". Профиль получит текущий пресет — потом его можно сменить.")));
+                card.Children.Add(Note(L.T("Подставлена последняя игра: ") + _app.LastGameExe + L.T(". Профиль получит текущий пресет — потом его можно сменить.")));
             // и для любой игры без своего профиля — общий пресет
             var optsDef = new List<string> { "Не менять" }; optsDef.AddRange(names);
             var defOpts = optsDef.Select((x, i) => i == 0 ? L.T(x) : AcMonitor.Settings.Presets.Display(x)).ToArray();
             var defArr = optsDef.ToArray();
             int defIdx = string.IsNullOrEmpty(S.General.DefaultGamePreset) ? 0 : optsDef.IndexOf(S.General.DefaultGamePreset);
-            marker.Children.Add(Row(L.T("Для остальных игр"), Dropdown(defOpts, defIdx, L.T("Не менять"),
+            card.Children.Add(Row(L.T("Для остальных игр"), Dropdown(defOpts, defIdx, L.T("Не менять"),
                 i => { S.General.DefaultGamePreset = i == 0 ? "" : defArr[i]; Changed(); ShowPage("presets"); }),
                 L.T("Какой пресет включать в играх без своего профиля. «Не менять» — оставить как есть.")));
         }

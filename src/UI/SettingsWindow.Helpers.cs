@@ -203,7 +203,7 @@ public sealed partial class SettingsWindow : Window
     // ---------------- History page ----------------
     void PageHistory()
     {
-        Title2(L.T("История и бенчмарки"), L.T("Сыгранные сессии и замеры — с графиками FPS и температур"));
+        SetPageTitle(L.T("История и бенчмарки"), L.T("Сыгранные сессии и замеры — с графиками FPS и температур"));
         // The edition decides which sessions belong here — reload when it has changed since we last read the list.
         if (_hist == null || _histPro != Edition.IsPro)
         {

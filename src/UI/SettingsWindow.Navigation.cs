@@ -105,16 +105,16 @@ public sealed partial class SettingsWindow : Window
     private UIElement SmallButton(string text, bool danger, Action click)
     {
         var bg = danger ? B("#1AE5484D") : B("#1F242C");
-        var da = danger ? B("#66E5484D") : Theme.Line;
-        var dh = danger ? B("#E5484D") : Theme.Hover;
+        var border = danger ? B("#66E5484D") : Theme.Line;
+        var hover = danger ? B("#E5484D") : Theme.Hover;
         var tb = new TextBlock { Text = text, FontSize = 12.5, Foreground = danger ? B("#FF6B6B") : Theme.Text, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
         var b = new Border
         {
             Padding = new Thickness(0, 7, 0, 7), Margin = new Thickness(3, 0, 3, 0), CornerRadius = new CornerRadius(8),
-            Background = bg, BorderBrush = da, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand,
+            Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand,
             Child = tb
         };
-        b.MouseEnter += (s, e) => { b.Background = dh; if (danger) tb.Foreground = System.Windows.Media.Brushes.White; };
+        b.MouseEnter += (s, e) => { b.Background = hover; if (danger) tb.Foreground = System.Windows.Media.Brushes.White; };
         b.MouseLeave += (s, e) => { b.Background = bg; if (danger) tb.Foreground = B("#FF6B6B"); };
         b.MouseLeftButtonUp += (s, e) => click();
         return b;
@@ -189,7 +189,7 @@ public sealed partial class SettingsWindow : Window
         _scroll.ScrollToTop();
     }
 
-    private void Title2(string title, string sub)
+    private void SetPageTitle(string title, string sub)
     {
         _pageTitle.Text = title;
         _pageSub.Text = sub;
@@ -199,7 +199,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageGeneral()
     {
-        Title2(L.T("Общие"), L.T("Когда и где виден оверлей"));
+        SetPageTitle(L.T("Общие"), L.T("Когда и где виден оверлей"));
 
         var main = Card(L.T("Основные параметры"), null);
         main.Children.Add(RowSeg("Язык / Language", new[] { "Русский", "English" },

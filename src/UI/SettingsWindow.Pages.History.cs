@@ -49,7 +49,7 @@ public sealed partial class SettingsWindow : Window
         var bench = r.Kind == "bench";
 
         // Шапка выбранной записи.
-        var card2 = Card(bench ? L.T("Бенчмарк") : L.T("Сессия"), results);
+        var detailsCard = Card(bench ? L.T("Бенчмарк") : L.T("Сессия"), results);
         var head = new Grid { Margin = new Thickness(0, 2, 0, 8) };
         head.ColumnDefinitions.Add(new ColumnDefinition());
         head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -103,9 +103,9 @@ public sealed partial class SettingsWindow : Window
         }, true));
         Grid.SetColumn(actions, 1);
         head.Children.Add(actions);
-        card2.Children.Add(head);
+        detailsCard.Children.Add(head);
         if (bench)
-            BenchmarkNoteEditor(card2, r, () => RenderHistory(results));
+            BenchmarkNoteEditor(detailsCard, r, () => RenderHistory(results));
 
         // Плитки метрик.
         var stats = new UniformGrid { Columns = 4, Margin = new Thickness(-4, 0, -4, 6) };
@@ -120,7 +120,7 @@ public sealed partial class SettingsWindow : Window
         }
         else stats.Children.Add(StatTile(L.T("Худший кадр"),
             r.Worst >= 0 ? r.Worst.ToString("0.0", HistInv) + L.T(" мс") : "—", "#B48CFF"));
-        card2.Children.Add(stats);
+        detailsCard.Children.Add(stats);
 
         // Сравнение двух записей — свежий до/после-патча остаётся под рукой.
         if (_hist!.Count + _histHidden > 1)
@@ -133,15 +133,15 @@ public sealed partial class SettingsWindow : Window
                     + (x.Kind == "bench" ? L.T(" (бенчмарк)") : "") + "  ·  "
                     + x.Start.ToString("dd.MM HH:mm", HistInv) + "  ·  " + V(x.Avg) + " FPS"));
                 int ci = _histCmp is null ? 0 : others.IndexOf(_histCmp) + 1;
-                card2.Children.Add(Row(L.T("Сравнить с"),
+                detailsCard.Children.Add(Row(L.T("Сравнить с"),
                     Dropdown(items.ToArray(), ci, L.T("Не сравнивать"),
                              i => { _histCmp = i <= 0 ? null : others[i - 1]; RenderHistory(results); }, null),
                     L.T("Две записи на одном графике и разница в процентах — например, до и после смены настроек графики.")));
             }
-            else card2.Children.Add(Row(L.T("Сравнить с"), CompareChip(),
+            else detailsCard.Children.Add(Row(L.T("Сравнить с"), CompareChip(),
                 L.T("Две записи на одном графике и разница в процентах — например, до и после смены настроек графики. Доступно в Pro.")));
         }
-        if (_histCmp is not null) CompareBlock(card2, r, _histCmp);
+        if (_histCmp is not null) CompareBlock(detailsCard, r, _histCmp);
 
         // Доп. факты сессии.
         var extra = new List<string>();
@@ -151,11 +151,11 @@ public sealed partial class SettingsWindow : Window
         if (r.CpuTempMax >= 0) extra.Add(L.T("ЦП до ") + V(r.CpuTempMax) + " °C");
         if (r.GpuLoadAvg >= 0) extra.Add(L.T("загрузка ГП ") + V(r.GpuLoadAvg) + " %");
         if (r.CpuLoadAvg >= 0) extra.Add(L.T("ЦП ") + V(r.CpuLoadAvg) + " %");
-        if (extra.Count > 0) card2.Children.Add(Note(string.Join("  ·  ", extra)));
+        if (extra.Count > 0) detailsCard.Children.Add(Note(string.Join("  ·  ", extra)));
         // Предупреждения, всплывавшие на экране (статтер, перегрев, VRM)
         // с меткой, когда каждое случилось. Записи прежних версий не имели меток.
         if (r.Problems.Count > 0)
-            card2.Children.Add(new TextBlock
+            detailsCard.Children.Add(new TextBlock
             {
                 Text = L.T("⚠ Во время игры:") + "\n"
                     + string.Join("\n", r.Problems.Select(problem =>
@@ -170,28 +170,28 @@ public sealed partial class SettingsWindow : Window
         // температуры.
         if (_histCmp is not null && r.Points.Count >= 2 && _histCmp.Points.Count >= 2)
         {
-            card2.Children.Add(ChartTitle(L.T("FPS  ·  ● эта запись  ● сравнение"), "#FF8A2A", "#4EA3FF"));
+            detailsCard.Children.Add(ChartTitle(L.T("FPS  ·  ● эта запись  ● сравнение"), "#FF8A2A", "#4EA3FF"));
             // Обе записи на общей шкале времени — графики совпадают по оси X.
-            card2.Children.Add(new LineChart(MergePoints(r.Points, _histCmp.Points), new[] { 1, 2 },
+            detailsCard.Children.Add(new LineChart(MergePoints(r.Points, _histCmp.Points), new[] { 1, 2 },
                 new[] { "#FF8A2A", "#4EA3FF" }, "", false, r) { Height = 150, Margin = new Thickness(0, 0, 0, 10) });
         }
         else if (r.Points.Count >= 2)
         {
-            card2.Children.Add(ChartTitle("FPS"));
-            card2.Children.Add(new LineChart(r.Points, new[] { 1 }, new[] { "#FF8A2A" }, "", true, r)
+            detailsCard.Children.Add(ChartTitle("FPS"));
+            detailsCard.Children.Add(new LineChart(r.Points, new[] { 1 }, new[] { "#FF8A2A" }, "", true, r)
             { Height = 140, Margin = new Thickness(0, 0, 0, 10) });
-            card2.Children.Add(ChartTitle(L.T("Температуры, °C  ·  ● ГП  ● ЦП"), "#3DDC84", "#4EA3FF"));
-            card2.Children.Add(new LineChart(r.Points, new[] { 2, 3 }, new[] { "#3DDC84", "#4EA3FF" }, "°", false)
+            detailsCard.Children.Add(ChartTitle(L.T("Температуры, °C  ·  ● ГП  ● ЦП"), "#3DDC84", "#4EA3FF"));
+            detailsCard.Children.Add(new LineChart(r.Points, new[] { 2, 3 }, new[] { "#3DDC84", "#4EA3FF" }, "°", false)
             { Height = 120, Margin = new Thickness(0, 0, 0, 10) });
         }
         else if (!bench)
-            card2.Children.Add(Note(L.T("Для этой сессии нет данных для графика (слишком короткая).")));
+            detailsCard.Children.Add(Note(L.T("Для этой сессии нет данных для графика (слишком короткая).")));
 
         // Список записей.
         string listInfo = string.IsNullOrWhiteSpace(_histSearch)
             ? L.T("Все записи (") + (_hist.Count + _histHidden) + ")"
             : L.T("Найдено записей (") + filtered.Count + ")";
-        var card3 = Card(listInfo, results);
+        var listCard = Card(listInfo, results);
         foreach (var x in filtered)
         {
             bool on = ReferenceEquals(x, _histSel);
@@ -255,15 +255,15 @@ public sealed partial class SettingsWindow : Window
                 // Подробности открываются над списком — долистываем до них.
                 results.BringIntoView(new Rect(0, 0, 1, 1));
             };
-            card3.Children.Add(row);
+            listCard.Children.Add(row);
         }
-        HiddenNote(card3);
+        HiddenNote(listCard);
         var actionsPanel = new StackPanel { Orientation = Orientation.Horizontal,
             Margin = new Thickness(-8, 8, 0, 8) };
         actionsPanel.Children.Add(ActionButton(L.T("Обновить список"), false, () => { _hist = null; ShowPage("history"); }));
         actionsPanel.Children.Add(ActionButton(L.T("Папка отчётов"), false,
             () => OpenFolder(SessionTracker.Folder)));
-        card3.Children.Add(actionsPanel);
+        listCard.Children.Add(actionsPanel);
     }
     private static List<SessionRecord> FilterHistory(List<SessionRecord> history,
         string query)
@@ -298,7 +298,7 @@ public sealed partial class SettingsWindow : Window
         string note = record.BenchmarkNote;
         bool hasNote = !string.IsNullOrWhiteSpace(note);
         var edit = new StackPanel { Visibility = Visibility.Collapsed };
-        var input = HistoryInput(L.T("Заметка к бенчмарку"), note ?? "", 160);
+        var input = HistoryInput(L.T("Заметка к бенчмарку"), note ?? "", SessionHistory.BenchmarkNoteLimit);
         var change = AboutButton(L.T(hasNote ? "Изменить заметку" : "Добавить заметку"), false, () =>
         {
             summary.Visibility = Visibility.Collapsed;
@@ -371,7 +371,7 @@ public sealed partial class SettingsWindow : Window
     {
         if (_histHidden <= 0 || Edition.IsPro) return;
         LockNote(card, HiddenCount(_histHidden) + L.T(" — без Pro видны последние ")
-            + 5 + L.T(" сессий и ") + 5
+            + SessionHistory.FreeLimit + L.T(" сессий и ") + SessionHistory.FreeLimit
             + L.T(" бенчмарков. С Pro откроется вся история и сравнение."));
     }
 

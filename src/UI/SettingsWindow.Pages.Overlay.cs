@@ -23,7 +23,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageLook()
     {
-        Title2(L.T("Внешний вид"), L.T("Фон, скругление и шрифт оверлея"));
+        SetPageTitle(L.T("Внешний вид"), L.T("Фон, скругление и шрифт оверлея"));
 
         var card = Card(L.T("Фон оверлея"));
         bool photoActive = Edition.IsPro && S.Appearance.UseBackgroundPhoto && OverlayPhoto.Brush != null;
@@ -157,7 +157,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageFps()
     {
-        Title2("FPS", L.T("Кадры, провалы и задержка"));
+        SetPageTitle("FPS", L.T("Кадры, провалы и задержка"));
         StatusLine(() => _app.Fps.Status);
 
         var show = Card(L.T("Отображать показатели"));
@@ -218,7 +218,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageGpu()
     {
-        Title2(L.T("Видеокарта"), L.T("Показатели видеокарты"));
+        SetPageTitle(L.T("Видеокарта"), L.T("Показатели видеокарты"));
         HardwareChip(() => string.IsNullOrEmpty(_app.Hw.Snapshot.GpuName) ? L.T("Видеокарта определяется…") : _app.Hw.Snapshot.GpuName);
 
         var show = Card(L.T("Показатели"));
@@ -257,7 +257,7 @@ public sealed partial class SettingsWindow : Window
 
     private void PageCpu()
     {
-        Title2(L.T("Процессор"), L.T("Показатели процессора"));
+        SetPageTitle(L.T("Процессор"), L.T("Показатели процессора"));
         HardwareChip(() => string.IsNullOrEmpty(_app.Hw.Snapshot.CpuName) ? L.T("Процессор определяется…") : _app.Hw.Snapshot.CpuName);
         if (!App.PawnIoInstalled()) PawnIoCard();
 

@@ -12,7 +12,7 @@ public sealed partial class SettingsWindow
     // ---------------- Пресеты ----------------
     private void PagePresets()
     {
-        Title2(L.T("Пресеты"), L.T("Готовые наборы показателей и ваши собственные"));
+        SetPageTitle(L.T("Пресеты"), L.T("Готовые наборы показателей и ваши собственные"));
 
         var ready = Card(L.T("Готовые пресеты"));
         string key = S.General.KeyPreset();

@@ -6,11 +6,10 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CWindow = System.Windows.Window;
 
 namespace AcMonitor.UI;
 
-public sealed partial class SettingsWindow : CWindow
+public sealed partial class SettingsWindow : Window
 {
 	private void AccountBlock(StackPanel card)
 	{
@@ -53,9 +52,9 @@ public sealed partial class SettingsWindow : CWindow
 		};
 		AutomationProperties.SetName(avatar, L.T("Профиль на сайте"));
 		avatar.Click += (s, e) => Account.OpenSite("profile");
-		var top2 = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-		Grid.SetColumn(top2, 1);
-		top.Children.Add(top2);
+		var topText = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+		Grid.SetColumn(topText, 1);
+		top.Children.Add(topText);
 		var status = new TextBlock
 		{
 			FontSize = 12.5,
@@ -96,7 +95,7 @@ public sealed partial class SettingsWindow : CWindow
 				Foreground = Theme.Text,
 				TextWrapping = TextWrapping.Wrap,
 			};
-			top2.Children.Add(name);
+			topText.Children.Add(name);
 			devicesButton = AboutButton(L.T("Мои ПК"), false, () => Account.OpenSite("profile#devices-title"), icon: "device");
 			deviceNotice = AboutText(L.T("Все места заняты. Чтобы подключить новый ПК, отключите один из подключённых."), new Thickness(0, 2, 0, 5));
 			deviceNotice.Foreground = Theme.Key;
@@ -133,7 +132,7 @@ public sealed partial class SettingsWindow : CWindow
 			};
 			statusTags.Children.Add(AboutAccountTag(state, "\uE73E", Account.ProActive ? B("#73E9AE") : Theme.Sub, Account.ProActive ? B("#173DDC84") : Theme.FieldOn, Theme.Line));
 			statusTags.Children.Add(AboutAccountTag(L.T("Этот ПК: ") + Account.PcName, "\uE7F4", B("#9FC2EF"), B("#253656"), B("#324661")));
-			top2.Children.Add(statusTags);
+			topText.Children.Add(statusTags);
 			if (!Account.PassValid)
 			{
 				status.Text = L.T("Нет связи с сервером подписок с ") + Account.LastSyncUtc!.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm") + L.T(". Подключитесь к интернету и нажмите «Обновить».");
@@ -181,7 +180,7 @@ public sealed partial class SettingsWindow : CWindow
 		{
 			top.Margin = new Thickness(0, 0, 0, 8);
 			stack.Children.Add(top);
-			top2.Children.Add(AboutText(L.T("Войдите или зарегистрируйтесь, чтобы подключить этот ПК."), new Thickness(0, 2, 0, 0)));
+			topText.Children.Add(AboutText(L.T("Войдите или зарегистрируйтесь, чтобы подключить этот ПК."), new Thickness(0, 2, 0, 0)));
 			var cancel = AboutButton(L.T("Отмена"), false, SoftClose);
 			cancel.Visibility = Visibility.Collapsed;
 			var manageDevices = AboutButton(L.T("Мои ПК"), false, () => Account.OpenSite("profile#devices-title"), icon: "device");

@@ -11,7 +11,7 @@ public sealed partial class SettingsWindow : System.Windows.Window
     // --- Блоки ------------------------------------------------------------
     private void PageRam()
     {
-        Title2(L.T("ОЗУ"), L.T("Оперативная память"));
+        SetPageTitle(L.T("ОЗУ"), L.T("Оперативная память"));
         HardwareChip(() => { var r = _app.Hw.Snapshot;
             var cap = Format.Ok(r.RamInstalledMb) ? Math.Round(r.RamInstalledMb / 1024.0) + L.T(" ГБ") : "—";
             var sp = Format.Ok(r.RamSpeed) ? " · " + Math.Round(r.RamSpeed) + L.T(" МГц") : "";
@@ -21,8 +21,8 @@ public sealed partial class SettingsWindow : System.Windows.Window
         main.Children.Add(
             RowToggle(L.T("Показывать блок ОЗУ"), () => S.Ram.Show, v => S.Ram.Show = v));
 
-        var blue = (Color)ColorConverter.ConvertFromString("#B48CFF");
-        main.Children.Add(Chips(blue,
+        var purple = (Color)ColorConverter.ConvertFromString("#B48CFF");
+        main.Children.Add(Chips(purple,
             Ch(L.T("Использовано"), () => S.Ram.Used, v => S.Ram.Used = v),
             Ch(L.T("Загрузка"), () => S.Ram.Load, v => S.Ram.Load = v),
             Ch(L.T("Показывать скорость в мегагерцах"), () => S.Ram.Speed, v => S.Ram.Speed = v),
@@ -43,13 +43,13 @@ public sealed partial class SettingsWindow : System.Windows.Window
 
     private void PageStats()
     {
-        Title2(L.T("Статистика"), L.T("Минимумы и максимумы за сессию"));
+        SetPageTitle(L.T("Статистика"), L.T("Минимумы и максимумы за сессию"));
         var main = Card(L.T("Состав блока"));
         main.Children.Add(
             RowToggle(L.T("Показывать блок статистики"), () => S.Stats.Show, v => S.Stats.Show = v));
 
-        var blue = (Color)ColorConverter.ConvertFromString("#FFB020");
-        main.Children.Add(Chips(blue,
+        var amber = (Color)ColorConverter.ConvertFromString("#FFB020");
+        main.Children.Add(Chips(amber,
             Ch(L.T("Температура GPU"), () => S.Stats.GpuTemp, v => S.Stats.GpuTemp = v),
             Ch(L.T("Температура CPU"), () => S.Stats.CpuTemp, v => S.Stats.CpuTemp = v),
             Ch(L.T("Температура горячей точки ГП"), () => S.Stats.Hotspot, v => S.Stats.Hotspot = v),
@@ -66,7 +66,7 @@ public sealed partial class SettingsWindow : System.Windows.Window
         var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 0, 0, 8) };
         actions.Children.Add(ActionButton(L.T("Открыть папку отчётов"), true, () => OpenFolder(SessionTracker.Folder)));
         reports.Children.Add(actions);
-        LockNote(reports, L.T("Файлы отчётов и таблицы sessions.csv и benchmarks.csv сохраняются в Pro. Без Pro сессии видны в «Истории» — последние ") + 5 + ".");
+        LockNote(reports, L.T("Файлы отчётов и таблицы sessions.csv и benchmarks.csv сохраняются в Pro. Без Pro сессии видны в «Истории» — последние ") + SessionHistory.FreeLimit + ".");
 
         var bench = Card(L.T("Бенчмарк"));
         bench.Children.Add(
@@ -85,7 +85,7 @@ public sealed partial class SettingsWindow : System.Windows.Window
 
     private void PageGraph()
     {
-        Title2(L.T("График времени кадра"), L.T("Непрерывный силуэт кадров"));
+        SetPageTitle(L.T("График времени кадра"), L.T("Непрерывный силуэт кадров"));
         var main = Card(L.T("Основные параметры"));
         main.Children.Add(
             RowToggle(L.T("Показывать график"), () => S.Graph.Show, v => S.Graph.Show = v));
@@ -131,20 +131,20 @@ public sealed partial class SettingsWindow : System.Windows.Window
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
 
         // Подпись + «?»
-        var stack = new TextBlock
+        var text = new TextBlock
         {
             FontSize = 13.5,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
             TextWrapping = System.Windows.TextWrapping.Wrap,
             Margin = new System.Windows.Thickness(0, 0, 16, 0)
         };
-        stack.Inlines.Add(new System.Windows.Documents.Run(label));
+        text.Inlines.Add(new System.Windows.Documents.Run(label));
         if (tip != null)
         {
-            stack.Inlines.Add(new System.Windows.Documents.InlineUIContainer(Help(tip))
+            text.Inlines.Add(new System.Windows.Documents.InlineUIContainer(Help(tip))
                 { BaselineAlignment = System.Windows.BaselineAlignment.Center });
         }
-        grid.Children.Add(stack);
+        grid.Children.Add(text);
 
         if (control is System.Windows.FrameworkElement fe)
         {
