@@ -342,8 +342,8 @@ internal static class HistorySync
                 if (File.Exists(Path.ChangeExtension(pending, ".delete")))
                     return false;
                 Directory.CreateDirectory(Folder(owner));
-                foreach (string done in new[] { ".json", ".sent", ".rejected" })
-                    File.Delete(Path.ChangeExtension(pending, done));
+                foreach (string ext in new[] { ".json", ".sent", ".rejected" })
+                    File.Delete(Path.ChangeExtension(pending, ext));
                 if (!Queue(record, record.FilePath, owner))
                     return false;
             }

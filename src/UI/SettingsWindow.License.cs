@@ -10,7 +10,7 @@ public sealed partial class SettingsWindow
 {
     // ── О приложении / ключ ────────────────────────────────────────────
     // Блок «Этот ПК» — это только привязка ключа к компьютеру, не его валидность.
-    private void AboutLicense(StackPanel l)
+    private void AboutLicense(StackPanel card)
     {
         string src = Edition.Source;
         DateTime? proEnds = Edition.ProEndsUtc;
@@ -28,7 +28,7 @@ public sealed partial class SettingsWindow
         stLine.FontWeight = FontWeights.SemiBold;
         statusCard.Children.Add(stLine);
         if (pc.Length > 0) statusCard.Children.Add(AboutText(L.T("Привязка: ") + pc, new Thickness(0, 4, 0, 0)));
-        l.Children.Add(new Border
+        card.Children.Add(new Border
         {
             Background = Theme.Field, BorderBrush = Theme.Line, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8), Padding = new Thickness(10, 8, 10, 8),
@@ -36,8 +36,8 @@ public sealed partial class SettingsWindow
         });
 
         // Что открывает Pro.
-        l.Children.Add(AboutText(L.T("Pro открывает: настройку цветов и фото фона · выбор шрифта · свои пресеты · профили игр · свои горячие клавиши · скрытие оверлея от записи и стримов."), new Thickness(0, 0, 0, 8)));
-        l.Children.Add(AboutText(L.T("Полная история сессий, сравнение бенчмарков и экспорт отчётов."), new Thickness(0, 0, 0, 8)));
+        card.Children.Add(AboutText(L.T("Pro открывает: настройку цветов и фото фона · выбор шрифта · свои пресеты · профили игр · свои горячие клавиши · скрытие оверлея от записи и стримов."), new Thickness(0, 0, 0, 8)));
+        card.Children.Add(AboutText(L.T("Полная история сессий, сравнение бенчмарков и экспорт отчётов."), new Thickness(0, 0, 0, 8)));
 
         // Часы компьютера переведены назад: срок ключа считается по проверенному времени.
         if (Edition.IsPro && TrustedClock.ClockRolledBack)
@@ -45,16 +45,16 @@ public sealed partial class SettingsWindow
             var clk = AboutText(L.T("Часы компьютера переведены назад — срок ключа считается по проверенному времени."),
                                 new Thickness(0, 0, 0, 8));
             clk.Foreground = Theme.Key;
-            l.Children.Add(clk);
+            card.Children.Add(clk);
         }
 
         // Кнопки.
         var btns = new WrapPanel { Margin = new Thickness(0, 4, 0, 6) };
         if (!Edition.IsPro && !Trial.Used)
         {
-            btns.Children.Add(AboutButton(L.T("Попробовать Pro бесплатно — ") + 3 + L.T(" дня"), true, async () =>
+            btns.Children.Add(AboutButton(L.T("Попробовать Pro бесплатно — ") + Trial.Days + L.T(" дня"), true, async () =>
             {
-                if (!Dialog.Confirm(this, L.T("Включить пробный Pro на ") + 3 + L.T(" дня?\n\n" +
+                if (!Dialog.Confirm(this, L.T("Включить пробный Pro на ") + Trial.Days + L.T(" дня?\n\n" +
                         "Пробный период даётся один раз на компьютер."), L.T("Включить"), L.T("Отмена"), false)) return;
                 var r = await Trial.StartAsync();
                 if (r == Trial.StartResult.Ok)
@@ -80,11 +80,11 @@ public sealed partial class SettingsWindow
             btns.Children.Add(AboutButton(Edition.KeyActive || Edition.Expired ? L.T("Продлить Pro в Discord") : L.T("Купить Pro в Discord"),
                                           Edition.IsPro || Trial.Used,
                                           () => OpenUrl("https://discord.com/users/000000000000000000")));
-        if (btns.Children.Count > 0) l.Children.Add(btns);
+        if (btns.Children.Count > 0) card.Children.Add(btns);
 
         // Активный ключ (только если активирован).
         if (Edition.KeyActive)
-            l.Children.Add(Row(L.T("Активный ключ"), new TextBlock
+            card.Children.Add(Row(L.T("Активный ключ"), new TextBlock
             { Text = MaskKey(S.General.ProKey), FontFamily = new FontFamily("Consolas"), FontSize = 12.5,
               Foreground = Theme.Sub, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }));
 
@@ -96,16 +96,16 @@ public sealed partial class SettingsWindow
             if (!forever && !Account.Forever)
                 tg.Children.Add(AboutButton(L.T("Купить ключ на сайте"), !Account.SignedIn,
                                             () => Account.OpenSite("#pricing"), icon: "key"));
-            if (tg.Children.Count > 0) l.Children.Add(tg);
+            if (tg.Children.Count > 0) card.Children.Add(tg);
             // Оплата по карте/СБП через Telegram недоступна: покупка и продление — только на сайте.
             if (!forever && !Account.Forever)
-                l.Children.Add(new TextBlock { Text = L.T("Карта или СБП, Telegram не нужен. Ключ появится сразу после оплаты — вставьте его ниже. Срок нового ключа считается с покупки."),
+                card.Children.Add(new TextBlock { Text = L.T("Карта или СБП, Telegram не нужен. Ключ появится сразу после оплаты — вставьте его ниже. Срок нового ключа считается с покупки."),
                                                FontSize = 12, Foreground = Theme.Sub, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 2) });
         }
 
         // Поле ввода ключа — не текстовое: ключ скрыт точками, его нельзя посмотреть и скопировать.
         if (!Edition.KeyActive || Edition.Info.ExpiresUtc != null)
-            l.Children.Add(new TextBlock
+            card.Children.Add(new TextBlock
             { Text = Edition.KeyActive ? L.T("Новый ключ (продление)") : Account.Configured ? L.T("Введите ключ ACM-…") : L.T("Pro-ключ"),
               FontSize = 12.5, Foreground = Theme.Sub, Margin = new Thickness(0, 6, 0, 6) });
         var key = new PasswordBox
@@ -115,7 +115,7 @@ public sealed partial class SettingsWindow
           CaretBrush = Brushes.White, BorderThickness = new Thickness(1),
           VerticalContentAlignment = VerticalAlignment.Center,
           ToolTip = L.T("Вставьте ключ (Ctrl+V) — он скрыт точками") };
-        if (!Edition.KeyActive || Edition.Info.ExpiresUtc != null) l.Children.Add(key);
+        if (!Edition.KeyActive || Edition.Info.ExpiresUtc != null) card.Children.Add(key);
 
         var act = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         if (Edition.KeyActive && Edition.Info.ExpiresUtc == null) { /* бессрочный — менять нечего */ }
@@ -202,6 +202,6 @@ public sealed partial class SettingsWindow
         if (Account.Configured)
             act.Children.Add(AboutButton(L.T("Потеряли ключ?"), false,
                                          () => Account.OpenSite("mykey")));
-        l.Children.Add(act);
+        card.Children.Add(act);
     }
 }
