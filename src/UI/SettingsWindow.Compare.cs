@@ -160,9 +160,8 @@ namespace AcMonitor.UI
             }
             var names = AcMonitor.Settings.Presets.AllNames(S); var arr = names.ToArray();
             var items = names.Select(AcMonitor.Settings.Presets.Display).ToArray();
-            foreach (var p in S.GameProfiles.ToArray())
+            foreach (var gp in S.GameProfiles.ToArray())
             {
-                var gp = p;
                 var row = new Grid { Margin = new Thickness(0, 3, 0, 3) };
                 row.ColumnDefinitions.Add(new ColumnDefinition());
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
